@@ -90,7 +90,7 @@ public partial class MainWindow : Window
         // during an analysis or apply.
         if (_busy) return;
         var p = Enum.Parse<TweakProfile>((string)((Button)sender).Tag);
-        if (p == TweakProfile.Extreme)
+        if (p == TweakProfile.Extremo)
         {
             var ok = MessageBox.Show(
                 "O perfil EXTREMO desliga proteções de segurança do Windows (Integridade de Memória, VBS) e serviços de rede local.\n\n" +
@@ -114,9 +114,9 @@ public partial class MainWindow : Window
         // Destaque visual do perfil escolhido
         var accent = (System.Windows.Media.Brush)FindResource("Accent");
         var line = (System.Windows.Media.Brush)FindResource("Line");
-        ProfSeguro.BorderBrush = p == TweakProfile.Safe ? accent : line;
+        ProfSeguro.BorderBrush = p == TweakProfile.Seguro ? accent : line;
         ProfGamer.BorderBrush = p == TweakProfile.Gamer ? accent : line;
-        ProfExtremo.BorderBrush = p == TweakProfile.Extreme ? accent : line;
+        ProfExtremo.BorderBrush = p == TweakProfile.Extremo ? accent : line;
         StatusText.Text = $"Perfil {p}: {_items.Count(i => i.IsSelected)} ajuste(s) selecionado(s).";
     }
 
@@ -144,7 +144,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        var extremeOnes = selected.Where(i => i.Tweak.Risk == Risk.Extreme).Select(i => "• " + i.Title).ToList();
+        var extremeOnes = selected.Where(i => i.Tweak.Risk == Risk.Avancado).Select(i => "• " + i.Title).ToList();
         var irreversible = selected.Where(i => !i.Tweak.Reversible).Select(i => "• " + i.Title).ToList();
         var msg = $"Aplicar {selected.Count} ajuste(s)?\n\nUm ponto de restauração do Windows será criado antes.";
         if (extremeOnes.Count > 0) msg += "\n\n⚠ Ajustes AVANÇADOS (reduzem a segurança do Windows):\n" + string.Join("\n", extremeOnes);

@@ -1,3 +1,4 @@
+using System.Buffers.Text;
 using System.IO;
 using System.Management;
 using System.Security.Cryptography;
@@ -125,6 +126,12 @@ public static class MachineId
         var hex = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(mg + "|" + cpu + "|lanrero")))[..20];
         return _cached = string.Join("-", Enumerable.Range(0, 4).Select(i => hex.Substring(i * 5, 5)));
     }
+}
+
+/// <summary>Base64url (RFC 4648 seção 5) sem padding, o formato das duas partes da chave.</summary>
+internal static class LicenseCodec
+{
+    public static byte[] FromB64Url(string part) => Base64Url.DecodeFromChars(part);
 }
 
 internal static class PublicKey
