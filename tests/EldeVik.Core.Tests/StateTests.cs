@@ -7,18 +7,27 @@ using EldeVik.Core.Tweaks;
 
 namespace EldeVik.Core.Tests;
 
-/// <summary>Every test starts with no product files in Branding.DataDir, which the tests share.</summary>
-public abstract class FreshData
+/// <summary>
+/// Every test starts with no product files in Branding.DataDir, which the tests share, and an
+/// empty folder of Windows stand-ins.
+/// </summary>
+public abstract class FreshMachine
 {
-    protected FreshData()
+    protected static readonly string StandInDir = Environment.GetEnvironmentVariable("WINDOWS_STANDIN") is { Length: > 0 } d
+        ? d : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".windows-standin");
+
+    protected FreshMachine()
     {
         foreach (var file in Directory.GetFiles(Branding.DataDir)) File.Delete(file);
+        if (Directory.Exists(StandInDir)) Directory.Delete(StandInDir, true);
+        Directory.CreateDirectory(StandInDir);
     }
 
     protected static string DataFile(string name) => Path.Combine(Branding.DataDir, name);
+    protected static string StandIn(string name) => Path.Combine(StandInDir, name);
 }
 
-public class StateTests : FreshData
+public class StateTests : FreshMachine
 {
     [Fact]
     public void Activate_RefusesMalformedAndForgedKeys_WithoutStoringThem()
