@@ -153,6 +153,21 @@ public class EngineTests : FreshMachine
     }
 
     [Fact]
+    public void NvApi_AppProfile_IsSetReadAndReset_OnlyWhenTheDriverHoldsIt()
+    {
+        File.WriteAllText(StandIn("nvidia.txt"), $"{NvApi.PowerManagement} 0\nGTA5.exe\n");
+
+        Assert.True(NvApi.SetApp("gta5.exe", NvApi.PowerManagement, 1));
+        Assert.Equal(1L, NvApi.GetApp("gta5.exe", NvApi.PowerManagement));
+        Assert.Equal(0L, NvApi.GetGlobal(NvApi.PowerManagement));
+        NvApi.ResetApp("gta5.exe", NvApi.PowerManagement);
+        Assert.Equal(NvApi.Unset, NvApi.GetApp("gta5.exe", NvApi.PowerManagement));
+
+        Assert.Equal(NvApi.ProfileNotFound, NvApi.GetApp("notepad.exe", NvApi.PowerManagement));
+        Assert.False(NvApi.SetApp("notepad.exe", NvApi.PowerManagement, 1));
+    }
+
+    [Fact]
     public void PowerPlanTweak_ActivatesTheProductsPlan_AndRevertDeletesIt()
     {
         var engine = Engine.Create();
