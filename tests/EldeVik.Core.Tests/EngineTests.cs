@@ -183,6 +183,18 @@ public class EngineTests : FreshMachine
     }
 
     [Fact]
+    public void PowerPlanTweak_WithoutUltimatePerformance_FailsAndLeavesNothingToRevert()
+    {
+        File.WriteAllText(StandIn("power.txt"), "active 381b4222-f694-41f0-9685-ff5bb260df2e\n381b4222-f694-41f0-9685-ff5bb260df2e Balanced\n");
+        var engine = Engine.Create();
+        var plan = Find(engine, "plano-energia");
+
+        Assert.False(engine.Apply(plan));
+        Assert.Contains("381b4222-f694-41f0-9685-ff5bb260df2e", ActivePlan());
+        Assert.DoesNotContain(plan, engine.Revertible);
+    }
+
+    [Fact]
     public void RestorePoint_IsCreatedBeforeApplying()
     {
         Assert.True(Engine.CreateRestorePoint());
