@@ -1,6 +1,7 @@
 // Stand-in for WMI (System.Management) on machines without Windows. The PC is described in
 // wmi.json in the stand-in folder (WINDOWS_STANDIN): a class name to a list of instances, each an
 // object of property values. It answers "SELECT ... FROM Class [WHERE Prop = value]".
+using System.Collections;
 using System.Globalization;
 using System.Text.Json;
 using System.Text.RegularExpressions;
@@ -35,22 +36,32 @@ public sealed class ManagementObjectSearcher(string queryString) : IDisposable
     /// The WHERE value (TRUE/FALSE, a number or a quoted string) is compared as text, ignoring case,
     /// as WMI compares strings.
     /// </summary>
-    public IReadOnlyList<ManagementBaseObject> Get()
+    public ManagementObjectCollection Get()
     {
         var q = Wql.Match(queryString);
         if (!q.Success) throw new NotSupportedException("Consulta WQL não suportada pelo substituto: " + queryString);
         var file = StandInFolder.File("wmi.json");
-        if (!File.Exists(file)) return [];
+        if (!File.Exists(file)) return new([]);
         using var doc = JsonDocument.Parse(File.ReadAllText(file));
         var instances = doc.RootElement.EnumerateObject()
             .Where(c => c.Name.Equals(q.Groups[1].Value, StringComparison.OrdinalIgnoreCase))
             .SelectMany(c => c.Value.EnumerateArray())
             .Select(i => new ManagementBaseObject(i.Clone()));
         var wanted = q.Groups[3].Value.Trim('\'', '"');
-        return instances.Where(o => !q.Groups[2].Success ||
+        return new(instances.Where(o => !q.Groups[2].Success ||
                 string.Equals(Convert.ToString(o[q.Groups[2].Value], CultureInfo.InvariantCulture), wanted, StringComparison.OrdinalIgnoreCase))
-            .ToList();
+            .ToList());
     }
+
+    public void Dispose() { }
+}
+
+/// <summary>The results of a query, already read: disposing them has nothing to release here.</summary>
+public sealed class ManagementObjectCollection(IReadOnlyList<ManagementBaseObject> objects) : IEnumerable<ManagementBaseObject>, IDisposable
+{
+    public IEnumerator<ManagementBaseObject> GetEnumerator() => objects.GetEnumerator();
+
+    IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 
     public void Dispose() { }
 }

@@ -131,13 +131,14 @@ public sealed class SystemInfo
     }
 
     /// <summary>
-    /// The searcher is disposed when enumeration ends; the Any calls above stop early, which also
-    /// ends it.
+    /// The searcher and its results are disposed when enumeration ends; the Any calls above stop
+    /// early, which also ends it.
     /// </summary>
     private static IEnumerable<ManagementBaseObject> Query(string wql)
     {
         using var searcher = new ManagementObjectSearcher(wql);
-        foreach (var obj in searcher.Get()) yield return obj;
+        using var results = searcher.Get();
+        foreach (var obj in results) yield return obj;
     }
 
     /// <summary>
