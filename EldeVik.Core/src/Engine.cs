@@ -104,7 +104,7 @@ Checkpoint-Computer -Description 'Antes do LANRERO Boost' -RestorePointType MODI
         var r = Shell.PowerShell(script, 600_000);
         // Needs both exit code 0 and the printed OK, because a PowerShell error does not always
         // give a non-zero exit code.
-        var ok = r.Item1 == 0 && r.Output.Contains("OK");
+        var ok = r.Code == 0 && r.Output.Contains("OK");
         if (ok) Logger.Info("Ponto de restauração criado.");
         else Logger.Warn("Ponto de restauração não criado: " + r.Output.Trim());
         return ok;
