@@ -46,7 +46,7 @@ public static class Reg
     {
         using var root = RegistryKey.OpenBaseKey(hive, RegistryView.Registry64);
         using var key = root.CreateSubKey(path, true) ?? throw new InvalidOperationException("Sem acesso a " + path);
-        var v = kind == RegistryValueKind.DWord ? (object)(int)Convert.ToUInt32(value) : value;
+        var v = kind == RegistryValueKind.DWord ? (int)Convert.ToUInt32(value) : value;
         key.SetValue(name, v, kind);
     }
 
