@@ -62,8 +62,7 @@ public partial class MainWindow : Window
         {
             // Each status is read on a worker thread, in sequence, so the progress bar advances
             // once per item.
-            var status = await Task.Run(() => _engine!.DisplayStatus(item.Tweak));
-            item.Status = status;
+            item.Status = await Task.Run(() => _engine!.DisplayStatus(item.Tweak));
             Progress.Value++;
         }
 
@@ -81,7 +80,7 @@ public partial class MainWindow : Window
         // The score is applied tweaks over applicable ones, in integer percent. For example, 6 of
         // 8 gives 75%. Math.Max keeps the divisor at least 1 when every tweak is Unknown,
         // NotApplicable or Failed.
-        ScoreText.Text = applied == 0 ? $"0 de {applicable} ajustes LANRERO" : $"{applied * 100 / Math.Max(1, applicable)}%" + $"  ({applied}/{applicable})";
+        ScoreText.Text = applied == 0 ? $"0 de {applicable} ajustes LANRERO" : $"{applied * 100 / Math.Max(1, applicable)}%  ({applied}/{applicable})";
     }
 
     private void Profile_Click(object sender, RoutedEventArgs e)
